@@ -85,8 +85,8 @@ namespace ChannelList
             if (details.Query.AllKeys.Contains("format"))
                 format = details.Query["format"];
 
-            groupName.Replace("\"", "");
-            groupName.Replace("'", "");
+            groupName = groupName.Replace("\"", "");
+            groupName = groupName.Replace("'", "");
 
             // Asking for neither TV nor radio is treated as asking for both.
             if (!radio && !tv)
@@ -164,7 +164,8 @@ namespace ChannelList
 
                     try
                     {
-                        transform.Load(XmlReader.Create(transformPath));
+                        using (var stylesheetReader = XmlReader.Create(transformPath))
+                            transform.Load(stylesheetReader);
 
                         transform.Transform(document.CreateReader(), xmlWriter);
                     }
@@ -202,8 +203,10 @@ namespace ChannelList
                     return ErrorCode.OK;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Error("StreamTv: Plugin: ChannelList - Channel Listing Failed: {0}", ex);
+
                 media = null;
                 mime = null;
 
@@ -315,14 +318,17 @@ namespace ChannelList
         private string GetMimeType(string extension)
         {
             string lowerExtension = extension.ToLower();
-            RegistryKey contentTypes = Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type");
-
-            foreach (string contentType in contentTypes.GetSubKeyNames())
+            using (RegistryKey contentTypes = Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type"))
             {
-                RegistryKey contentTypeKey = contentTypes.OpenSubKey(contentType);
-
-                if (lowerExtension.Equals(contentTypeKey.GetValue("Extension")))
-                    return contentType;
+                foreach (string contentType in contentTypes.GetSubKeyNames())
+                {
+                    using (RegistryKey contentTypeKey = contentTypes.OpenSubKey(contentType))
+                    {
+                        // The registry writes each extension with its leading dot.
+                        if (("." + lowerExtension).Equals(contentTypeKey.GetValue("Extension")))
+                            return contentType;
+                    }
+                }
             }
 
             // The switch matches the extension as it was given, not the lowercased copy.
