@@ -265,9 +265,9 @@ namespace ChannelList
         private UriBuilder GetCompleteLink(int channelId, string schema, string hostName, int port, string relativePath, bool rtsp)
         {
             if (rtsp)
-                return new UriBuilder(schema, hostName.ToString(), port, relativePath, string.Format("?ChannelId={0}&rtsp={1}", channelId, rtsp));
+                return new UriBuilder(schema, hostName, port, relativePath, string.Format("?ChannelId={0}&rtsp={1}", channelId, rtsp));
 
-            return new UriBuilder(schema, hostName.ToString(), port, relativePath, string.Format("?ChannelId={0}", channelId));
+            return new UriBuilder(schema, hostName, port, relativePath, string.Format("?ChannelId={0}", channelId));
         }
 
         /// <summary>
