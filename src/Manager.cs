@@ -262,12 +262,12 @@ namespace ChannelList
         /// <summary>
         /// The rtsp parameter is added only when it is true, and then it is written as "True".
         /// </summary>
-        private UriBuilder GetCompleteLink(int channelId, string schema, string hostName, int port, string relativePath, bool rtsp)
+        private UriBuilder GetCompleteLink(int channelId, string scheme, string hostName, int port, string relativePath, bool rtsp)
         {
             if (rtsp)
-                return new UriBuilder(schema, hostName, port, relativePath, string.Format("?ChannelId={0}&rtsp={1}", channelId, rtsp));
+                return new UriBuilder(scheme, hostName, port, relativePath, string.Format("?ChannelId={0}&rtsp={1}", channelId, rtsp));
 
-            return new UriBuilder(schema, hostName, port, relativePath, string.Format("?ChannelId={0}", channelId));
+            return new UriBuilder(scheme, hostName, port, relativePath, string.Format("?ChannelId={0}", channelId));
         }
 
         /// <summary>
